@@ -157,11 +157,10 @@ namespace Switch_IE_Proxy
                         item.Remove();
                         RefreshSelectMenu();
                         xmldoc.Save("proxylist.xml");
+                        nicon.ShowBalloonTip(5, "Proxy Set Up", "Proxy " + (sender as System.Windows.Forms.MenuItem).Text + " was removed.", System.Windows.Forms.ToolTipIcon.Warning);
                     }
                 }
             }
-            // The balloon is shown even when the user answers No.
-            nicon.ShowBalloonTip(5, "Proxy Set Up", "Proxy " + (sender as System.Windows.Forms.MenuItem).Text + " was removed.", System.Windows.Forms.ToolTipIcon.Warning);
         }
 
         private void subItem_Click(object sender, EventArgs e)
