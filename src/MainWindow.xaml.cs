@@ -312,9 +312,9 @@ namespace Switch_IE_Proxy
                 }
                 else
                 {
-                    // With bypass off the override is still written as "<local>" alone, and any
-                    // typed bypass list is dropped from the registry.
-                    registry.SetValue("ProxyOverride", "<local>");
+                    // With local bypass off the given list is written as it is, so Reset's "" clears
+                    // the override.
+                    registry.SetValue("ProxyOverride", bypass);
                 }
             }
             // Autodetected settings may be cached for internet options and the AutoConfig client component. 
