@@ -168,10 +168,9 @@ namespace Switch_IE_Proxy
             string tag = (sender as System.Windows.Forms.MenuItem).Tag.ToString();
             string[] arrayInfo = tag.Split('@');
 
-                        // Passing null for bypass-enabled leaves ProxyOverride unchanged; the
-                        // saved bypass text in arrayInfo[1] is written only as ProxyServer's
-                        // neighbour, never as the override.
-                        SetIEProxy(arrayInfo[0], arrayInfo[1], true, null, true);
+                        // The saved bypass text in arrayInfo[1] is written as the override, with
+                        // the local marker added.
+                        SetIEProxy(arrayInfo[0], arrayInfo[1], true, true, true);
 
             nicon.ShowBalloonTip(5, "Proxy Set Up", "Proxy " + (sender as System.Windows.Forms.MenuItem).Text + " was applied successfully.", System.Windows.Forms.ToolTipIcon.Info);
 
