@@ -22,6 +22,7 @@ namespace Switch_IE_Proxy
         private System.Windows.Forms.ContextMenu niContextMenu;
         private System.Windows.Forms.MenuItem nitemSelect;
         private System.Windows.Forms.MenuItem nitemRemove;
+        private System.Windows.Forms.MenuItem itemDisable;
 
         private XElement xmldoc;
         #endregion
@@ -31,7 +32,7 @@ namespace Switch_IE_Proxy
         {
             InitializeComponent();
             nicon = new NotifyIcon();
-            nicon.Icon = new System.Drawing.Icon(Environment.CurrentDirectory +  "\\ico244.ico");
+            nicon.Icon = new System.Drawing.Icon(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ico244.ico"));
             nicon.Visible = true;
             niContextMenu = new System.Windows.Forms.ContextMenu();
 
@@ -43,7 +44,7 @@ namespace Switch_IE_Proxy
             itemExit.Click += new EventHandler(nitemExit_Click);
             itemExit.Text = "Exit";
 
-            System.Windows.Forms.MenuItem itemDisable = new System.Windows.Forms.MenuItem();
+            itemDisable = new System.Windows.Forms.MenuItem();
             itemDisable.Click += new EventHandler(nitemDisable_Click);
             itemDisable.Text = "Disable Proxy";
 
@@ -59,9 +60,10 @@ namespace Switch_IE_Proxy
             nitemRemove.Text = "Remove Proxy";
             
             RegistryKey _key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Internet Settings", true);
-            // ProxyEnable must exist under this key; its current value sets the initial check
+            // A missing ProxyEnable counts as 0; its current value sets the initial check
             // state of Disable Proxy, which is checked when the proxy is off.
-            var enabled = int.Parse(_key.GetValue("ProxyEnable").ToString());
+            var enabled = int.Parse(_key.GetValue("ProxyEnable", 0).ToString());
+            _key.Close();
             
             if (enabled > 0)
             {
@@ -143,7 +145,7 @@ namespace Switch_IE_Proxy
         {
             string tag = (sender as System.Windows.Forms.MenuItem).Tag.ToString();
             string[] arrayInfo = tag.Split('@');
-            foreach (var item in xmldoc.Elements())
+            foreach (var item in new List<XElement>(xmldoc.Elements()))
             {
                 // Entries are matched by name, so every saved proxy with this name is offered for
                 // removal in turn.
@@ -152,8 +154,8 @@ namespace Switch_IE_Proxy
                     MessageBoxResult o = System.Windows.MessageBox.Show("Are you sure you want to remove " + (sender as System.Windows.Forms.MenuItem).Text + "?", "Remove Proxy?", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No);
                     if (o == MessageBoxResult.Yes)
                     {
-                        // The loop continues over the live element collection after Remove, so the
-                        // XML is saved only after the first matching entry.
+                        // The loop runs over a copy of the elements, so it goes on after Remove
+                        // and each removal is saved.
                         item.Remove();
                         RefreshSelectMenu();
                         xmldoc.Save("proxylist.xml");
@@ -179,11 +181,13 @@ namespace Switch_IE_Proxy
                 item.Checked = false;
             }
             (sender as System.Windows.Forms.MenuItem).Checked = true;
+            itemDisable.Checked = false;
         }
 
         private void nitemReset_Click(object sender, EventArgs e)
         {
             SetIEProxy("", "", false, false, true);
+            itemDisable.Checked = true;
             nicon.ShowBalloonTip(5, "Proxy Reset", "Proxy settings cleared.", System.Windows.Forms.ToolTipIcon.Warning);
         }
 
@@ -191,7 +195,7 @@ namespace Switch_IE_Proxy
         {
             System.Windows.Forms.MenuItem itemDisable = sender as System.Windows.Forms.MenuItem;
             // The check mark is flipped first and then drives the write, so it reflects the new
-            // state; it is not re-read from the registry.
+            // state; it is not re-read from the registry, as every write of ProxyEnable sets it.
             itemDisable.Checked = (!(itemDisable).Checked);
             if (itemDisable.Checked)
             {
@@ -236,6 +240,7 @@ namespace Switch_IE_Proxy
             // The proxy is applied before it is saved, so a failure in the registry write leaves
             // the list unchanged.
             SetIEProxy(tServer + ":" + tPort, tByPass, enableProxy, enableBypass, setProxy);
+            itemDisable.Checked = !enableProxy;
 
             // The bypass text is stored as the element's content, which RefreshSelectMenu reads
             // back through item.Value.
@@ -316,6 +321,7 @@ namespace Switch_IE_Proxy
                     registry.SetValue("ProxyOverride", bypass);
                 }
             }
+            registry.Close();
             // Autodetected settings may be cached for internet options and the AutoConfig client component. 
             // To refresh these settings, notify the installation process that the registry settings have changed.
             // Reload the autodetected settings and refreshes the AutoConfig component.
