@@ -143,8 +143,6 @@ namespace Switch_IE_Proxy
 
         private void remItem_Click(object sender, EventArgs e)
         {
-            string tag = (sender as System.Windows.Forms.MenuItem).Tag.ToString();
-            string[] arrayInfo = tag.Split('@');
             foreach (var item in new List<XElement>(xmldoc.Elements()))
             {
                 // Entries are matched by name, so every saved proxy with this name is offered for
@@ -193,10 +191,9 @@ namespace Switch_IE_Proxy
 
         private void nitemDisable_Click(object sender, EventArgs e)
         {
-            System.Windows.Forms.MenuItem itemDisable = sender as System.Windows.Forms.MenuItem;
             // The check mark is flipped first and then drives the write, so it reflects the new
             // state; it is not re-read from the registry, as every write of ProxyEnable sets it.
-            itemDisable.Checked = (!(itemDisable).Checked);
+            itemDisable.Checked = !itemDisable.Checked;
             if (itemDisable.Checked)
             {
                 SetIEProxy(null, null, false, null, null);
