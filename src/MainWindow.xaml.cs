@@ -168,9 +168,9 @@ namespace Switch_IE_Proxy
             string tag = (sender as System.Windows.Forms.MenuItem).Tag.ToString();
             string[] arrayInfo = tag.Split('@');
 
-                        // The saved bypass text in arrayInfo[1] is written as the override, with
-                        // the local marker added.
-                        SetIEProxy(arrayInfo[0], arrayInfo[1], true, true, true);
+            // The saved bypass text in arrayInfo[1] is written as the override, with
+            // the local marker added.
+            SetIEProxy(arrayInfo[0], arrayInfo[1], true, true, true);
 
             nicon.ShowBalloonTip(5, "Proxy Set Up", "Proxy " + (sender as System.Windows.Forms.MenuItem).Text + " was applied successfully.", System.Windows.Forms.ToolTipIcon.Info);
 
